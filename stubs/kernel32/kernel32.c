@@ -41,14 +41,14 @@ int CreateFileMappingW(int hFile, int security_attributes, int protect, int size
 void *MapViewOfFile(int hFile, int access, int offsetHigh, int offsetLow, int size)
 {
     off_t offset = ((off_t)offsetHigh << 32) | (unsigned int)offsetLow;
-    struct view *view = malloc(sizeof *view);
     void *address = mmap(NULL, size, PROT_READ | PROT_WRITE, MAP_SHARED, hFile, offset);
+    struct view *view;
 
-    if (view == NULL || address == MAP_FAILED)
+    if (address == MAP_FAILED)
+        return NULL;
+    if ((view = malloc(sizeof *view)) == NULL)
     {
-        if (address != MAP_FAILED)
-            munmap(address, size);
-        free(view);
+        munmap(address, size);
         return NULL;
     }
     view->address = address;
