@@ -152,7 +152,7 @@ namespace Renvotia.Feed.MT4.To.Dortanex.Library
             else
             {
                 string fName = MemFileName(symbol, serverID);
-                if (0 == (handle = CreateFileMappingW(-1, 0, 0x04, 0, sizeoftick, fName)))
+                if (0 == (handle = CreateFileMappingW(INVALID_HANDLE_VALUE, 0, PAGE_READWRITE, 0, sizeoftick, fName)))
                     Console.WriteLine("Can not create file mapping for symbol '{0}'", symbol);
                 Console.WriteLine("create file " + fName + ", success, handle " + handle);
             }
@@ -163,7 +163,7 @@ namespace Renvotia.Feed.MT4.To.Dortanex.Library
             string fName = AccDataFileName;
             datasize = Marshal.SizeOf(acdat);
             qdsize = Marshal.SizeOf(qd);
-            if (0 == (handle = CreateFileMappingW(-1, 0, 0x04, 0, datasize, fName)))
+            if (0 == (handle = CreateFileMappingW(INVALID_HANDLE_VALUE, 0, PAGE_READWRITE, 0, datasize, fName)))
                 Console.WriteLine("Can not create file mapping");
             Console.WriteLine("create file " + fName + ", success, handle " + handle);
 
