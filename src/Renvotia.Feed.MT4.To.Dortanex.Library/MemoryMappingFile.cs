@@ -63,8 +63,7 @@ namespace Renvotia.Feed.MT4.To.Dortanex.Library
 
         public static void Test([In, Out, MarshalAs(UnmanagedType.LPWStr)] StringBuilder strReturnValue)
         {
-            string message = "The quick brown fox jumps over the lazy dog.";
-            strReturnValue.Append(message);
+            strReturnValue.Append("The quick brown fox jumps over the lazy dog.");
         }
 
         public static void SayEcho([MarshalAs(UnmanagedType.LPWStr)] String message, [In, Out, MarshalAs(UnmanagedType.LPWStr)] StringBuilder strReturnValue)
@@ -160,12 +159,11 @@ namespace Renvotia.Feed.MT4.To.Dortanex.Library
 
         public MemFileHelper()
         {
-            string fName = AccDataFileName;
             datasize = Marshal.SizeOf(acdat);
             qdsize = Marshal.SizeOf(qd);
-            if (0 == (handle = CreateFileMappingW(INVALID_HANDLE_VALUE, 0, PAGE_READWRITE, 0, datasize, fName)))
+            if (0 == (handle = CreateFileMappingW(INVALID_HANDLE_VALUE, 0, PAGE_READWRITE, 0, datasize, AccDataFileName)))
                 Console.WriteLine("Can not create file mapping");
-            Console.WriteLine("create file " + fName + ", success, handle " + handle);
+            Console.WriteLine("create file " + AccDataFileName + ", success, handle " + handle);
 
         }
 
