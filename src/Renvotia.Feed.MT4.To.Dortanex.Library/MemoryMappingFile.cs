@@ -26,29 +26,29 @@ namespace Renvotia.Feed.MT4.To.Dortanex.Library
 
         public static void GetVersionFromBridgeMajor([In, Out, MarshalAs(UnmanagedType.LPWStr)] StringBuilder strVersion)
         {
-            Version in_Version = Assembly.GetExecutingAssembly().GetName().Version;
-            strVersion.Append(in_Version.Major.ToString());
+            Version version = Assembly.GetExecutingAssembly().GetName().Version;
+            strVersion.Append(version.Major.ToString());
         }
 
         public static void GetVersionFromBridgeMinor([In, Out, MarshalAs(UnmanagedType.LPWStr)] StringBuilder strVersion)
         {
-            Version in_Version = Assembly.GetExecutingAssembly().GetName().Version;
+            Version version = Assembly.GetExecutingAssembly().GetName().Version;
 
-            strVersion.Append(in_Version.Major.ToString() + "." + in_Version.Minor.ToString());
+            strVersion.Append(version.Major.ToString() + "." + version.Minor.ToString());
         }
 
         public static void GetVersionFromBridgeBuild([In, Out, MarshalAs(UnmanagedType.LPWStr)] StringBuilder strVersion)
         {
-            Version in_Version = Assembly.GetExecutingAssembly().GetName().Version;
+            Version version = Assembly.GetExecutingAssembly().GetName().Version;
 
-            strVersion.Append(in_Version.Major.ToString() + "." + in_Version.Minor.ToString() + "." + in_Version.Build.ToString());
+            strVersion.Append(version.Major.ToString() + "." + version.Minor.ToString() + "." + version.Build.ToString());
         }
 
         public static void GetVersionFromBridgeRevision([In, Out, MarshalAs(UnmanagedType.LPWStr)] StringBuilder strVersion)
         {
-            Version in_Version = Assembly.GetExecutingAssembly().GetName().Version;
+            Version version = Assembly.GetExecutingAssembly().GetName().Version;
 
-            strVersion.Append(in_Version.Major.ToString() + "." + in_Version.Minor.ToString() + "." + in_Version.Build.ToString() + "." + in_Version.Revision.ToString());
+            strVersion.Append(version.Major.ToString() + "." + version.Minor.ToString() + "." + version.Build.ToString() + "." + version.Revision.ToString());
         }
 
         public static int AddInt(int left, int right)
